@@ -320,4 +320,13 @@ public class AppTests : IDisposable {
         Assert.Equal("请对准图片", HelpText);
         Assert.False(HelpBool("isBlink"));
     }
+
+    // Job 12
+    [Fact]
+    public void TeardownUnbindsEveryLoadedTarget() {
+        Start();
+        Assert.NotEmpty(scene.tracker.LoadedTargetBehaviours);
+        SceneRunner.Teardown();
+        Assert.Empty(scene.tracker.LoadedTargetBehaviours);
+    }
 }

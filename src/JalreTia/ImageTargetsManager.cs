@@ -360,7 +360,7 @@ namespace JalreTia {
             }
         }
         
-        void OnDestory() {
+        void OnDestroy() {
             foreach (var t in tracker.LoadedTargetBehaviours) {
                 t.Bind(null);
             }
