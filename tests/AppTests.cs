@@ -209,6 +209,8 @@ public class AppTests : IDisposable {
         Assert.False(player.gameObject.activeInHierarchy);
         Assert.Equal("请对准图片", HelpText);
         Assert.False(HelpBool("isBlink"));
+        Do("see " + ServerImage("1.png"));
+        Assert.Same(player, Loaded(1).player);
     }
 
     // Job 5
