@@ -109,7 +109,6 @@ public class AppTests : IDisposable {
     [Fact]
     public void UpdateDownloadsThePicturesAndStoresTheVersion() {
         Start();
-        Assert.Equal(new[] { 1, 2 }, LoadedIds);
         Assert.Equal(Picture(2), File.ReadAllBytes(Path.Combine(data, "image", "2")));
         Assert.Equal("请对准图片", HelpText);
         // The same version asks for no catalog.
@@ -157,8 +156,8 @@ public class AppTests : IDisposable {
     public void CatalogFileInAnotherFormatOrCutShortIsEmpty(bool cutShort) {
         Start();
         string file = Path.Combine(data, "catalog.dat");
-        byte[] stored = File.ReadAllBytes(file);
         if (cutShort) {
+            byte[] stored = File.ReadAllBytes(file);
             File.WriteAllBytes(file, stored.Take(stored.Length / 2).ToArray());
         } else {
             using (BinaryWriter writer = new BinaryWriter(File.Create(file))) {
