@@ -1,8 +1,6 @@
-using System;
 using System.IO;
 using System.Linq;
 using EasyAR;
-using JalreTia;
 using UnityEngine;
 using UnityEngine.UI;
 
