@@ -16,9 +16,9 @@ namespace JalreTia.Example {
         public readonly ImageTargetsManager manager;
         public readonly UICanvasBehavior canvas;
         public readonly EasyImageTargetBehaviour picture;
-        private readonly Animator helpbarAnimator;
-        private readonly Animator menuAnimator;
-        private readonly RawImage networkIcon;
+        public readonly Animator helpbarAnimator;
+        public readonly Animator menuAnimator;
+        public readonly RawImage networkIcon;
 
         public AppScene(string serverAddress, string picturePath = null) {
             new GameObject("Main Camera").AddComponent<Camera>();

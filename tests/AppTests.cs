@@ -82,10 +82,10 @@ public class AppTests : IDisposable {
     private string HelpText { get { return scene.helpbar.textbox.text; } }
 
     private bool HelpBool(string name) {
-        return scene.helpbar.GetComponent<Animator>().GetBool(name);
+        return scene.helpbarAnimator.GetBool(name);
     }
 
-    private bool MenuActivated { get { return scene.canvas.GetComponent<Animator>().GetBool("isMenuActivated"); } }
+    private bool MenuActivated { get { return scene.menuAnimator.GetBool("isMenuActivated"); } }
 
     private int[] LoadedIds {
         get { return scene.tracker.LoadedTargetBehaviours.Cast<ImageVideoTarget>().Select(t => t.id).OrderBy(id => id).ToArray(); }
@@ -242,7 +242,7 @@ public class AppTests : IDisposable {
     [Fact]
     public void MenuOpensClosesAndTogglesMobileData() {
         Start();
-        RawImage icon = scene.canvas.networkButton.GetComponent<RawImage>();
+        RawImage icon = scene.networkIcon;
         Assert.Equal("network_no", icon.texture.name);
         Do("menu");
         Assert.True(HelpBool("isHide"));
