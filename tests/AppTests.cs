@@ -190,6 +190,9 @@ public class AppTests : IDisposable {
         Do("net mobile");
         Do("update");
         Assert.Equal(new[] { 1, 2, 3 }, LoadedIds);
+        Do("away");
+        Do("see " + ServerImage("1.png"));
+        Assert.Equal("playing", Loaded(1).player.State);
     }
 
     // Job 4
