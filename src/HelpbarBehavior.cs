@@ -18,7 +18,7 @@ public class HelpbarBehavior : MonoBehaviour {
         textbox.text = defaultText;
     }
 
-    public void shwoDefault() {
+    public void showDefault() {
         show();
         textbox.text = defaultText;
     }

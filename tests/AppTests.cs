@@ -320,7 +320,7 @@ public class AppTests : IDisposable {
         Assert.Equal("b", HelpText);
         Assert.False(HelpBool("isHide"));
         scene.helpbar.setBlinkText("c");
-        scene.helpbar.shwoDefault();
+        scene.helpbar.showDefault();
         Assert.Equal("请对准图片", HelpText);
         Assert.False(HelpBool("isBlink"));
     }

@@ -330,7 +330,7 @@ namespace JalreTia {
         }
 
         private void restoreStatus() {
-            helpbar.shwoDefault();
+            helpbar.showDefault();
         }
 
         private void displayOnGoingStatus(string log) {

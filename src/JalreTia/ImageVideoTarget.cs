@@ -71,7 +71,7 @@ namespace JalreTia
         }
 
         private void OnTargetLost(ImageTargetBaseBehaviour behaviour) {
-            helpbar.shwoDefault();
+            helpbar.showDefault();
             HideObjects(transform);
             Debug.Log("Lost: " + id);
         }
