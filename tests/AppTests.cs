@@ -95,7 +95,6 @@ public class AppTests : IDisposable {
         return scene.tracker.LoadedTargetBehaviours.Cast<ImageVideoTarget>().Single(t => t.id == id);
     }
 
-    // Job 1
     [Fact]
     public void CachedPicturesLoadAtStartWithoutTheServer() {
         Start();
@@ -105,7 +104,6 @@ public class AppTests : IDisposable {
         Assert.Equal(new[] { 1, 2 }, LoadedIds);
     }
 
-    // Job 2
     [Fact]
     public void UpdateDownloadsThePicturesAndStoresTheVersion() {
         Start();
@@ -171,7 +169,6 @@ public class AppTests : IDisposable {
         Assert.Equal(Picture(1), File.ReadAllBytes(Path.Combine(data, "image", "1")));
     }
 
-    // Job 3
     [Fact]
     public void NetworkPolicyDecidesWhetherToUpdateAndOpenVideos() {
         Start();
@@ -195,7 +192,6 @@ public class AppTests : IDisposable {
         Assert.Equal("playing", Loaded(1).player.State);
     }
 
-    // Job 4
     [Fact]
     public void RecognisedPictureOpensItsVideoAndLostOneHides() {
         Start();
@@ -215,7 +211,6 @@ public class AppTests : IDisposable {
         Assert.Same(player, Loaded(1).player);
     }
 
-    // Job 5
     [Fact]
     public void PoolReclaimsTheOldestPlayer() {
         Publish("1", Target(1), Target(2), Target(3));
@@ -230,7 +225,6 @@ public class AppTests : IDisposable {
         Assert.Equal("video3", oldest.Path);
     }
 
-    // Job 6
     [Fact]
     public void TapTogglesPauseAndPlay() {
         Start();
@@ -241,7 +235,6 @@ public class AppTests : IDisposable {
         Assert.Equal("playing", Loaded(1).player.State);
     }
 
-    // Job 7
     [Fact]
     public void MenuOpensClosesAndTogglesMobileData() {
         Start();
@@ -272,7 +265,6 @@ public class AppTests : IDisposable {
         Assert.Equal(new[] { 1 }, LoadedIds);
     }
 
-    // Job 8
     [Fact]
     public void IntroPlaysAtStartUntilTheMenuWasOpened() {
         Assert.Contains("intro.mp4", Output(() => Start()));
@@ -282,7 +274,6 @@ public class AppTests : IDisposable {
         Assert.DoesNotContain("intro.mp4", Output(() => Start()));
     }
 
-    // Job 9
     [Fact]
     public void BackKeyMovesTheTaskBackOnAndroidAndQuitsElsewhere() {
         Start();
@@ -294,7 +285,6 @@ public class AppTests : IDisposable {
         Assert.True(Application.isQuitting);
     }
 
-    // Job 10
     [Fact]
     public void ScenePlacedPictureShowsItsChildrenWhileTracked() {
         Start(ServerImage("4.png"));
@@ -307,7 +297,6 @@ public class AppTests : IDisposable {
         Assert.True(scene.picture.gameObject.activeSelf);
     }
 
-    // Job 11
     [Fact]
     public void HelpBarStatesSetTheAnimatorBools() {
         Start();
@@ -325,7 +314,6 @@ public class AppTests : IDisposable {
         Assert.False(HelpBool("isBlink"));
     }
 
-    // Job 12
     [Fact]
     public void TeardownUnbindsEveryLoadedTarget() {
         Start();
